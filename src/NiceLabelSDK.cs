@@ -1,4 +1,5 @@
 using NiceLabel.SDK;
+using DownloadList;
 using System;
 using System.Collections.Generic;
 using System.Linq;
